@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using VnaScpiServer;
 using Xunit;
 
 namespace NI_cycletime_csharp.Tests
@@ -40,6 +41,37 @@ namespace NI_cycletime_csharp.Tests
 
             Assert.Contains("Could not connect to the VNA software through TCP.", output);
             Assert.Contains("Press any key to close...", output);
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void AgainstTheStandInItSetsUpTheSweepAndTimesTwentyRounds()
+        {
+            var server = new ScpiServer();
+            server.Start();
+            String output;
+            int exitCode;
+            try
+            {
+                (output, exitCode) = runProgram("xy");
+            }
+            finally
+            {
+                server.Stop();
+            }
+
+            Assert.Contains(ScpiServer.Identification, output);
+            Assert.Equal(1e9, server.StartFrequency);
+            Assert.Equal(9e9, server.StopFrequency);
+            Assert.Equal(1601, server.Points);
+            Assert.Equal("S21", server.Parameter);
+            Assert.Equal("MLOG", server.Format);
+            Assert.Equal(1e6, server.Bandwidth);
+            Assert.Equal("BUS", server.TriggerSource);
+            Assert.Equal(20, server.Sweeps);
+            var rounds = Regex.Matches(output, @"Elapsed Measurement time, ms:\r?\n\d+\r?\n");
+            Assert.Equal(20, rounds.Count);
+            Assert.True(output.IndexOf("Press any key to close...") > rounds[19].Index);
             Assert.Equal(0, exitCode);
         }
     }
