@@ -77,26 +77,24 @@ namespace VnaScpiServer
         {
             /* Commands end in a newline; one read may hold several or part of one */
             Byte[] readBytes = new Byte[4096];
-            var pending = new StringBuilder();
+            String pending = "";
             int numberOfBytesRead;
             try
             {
                 while ((numberOfBytesRead = stream.Read(readBytes, 0, readBytes.Length)) > 0)
                 {
-                    pending.Append(Encoding.ASCII.GetString(readBytes, 0, numberOfBytesRead));
-                    String text = pending.ToString();
+                    pending += Encoding.ASCII.GetString(readBytes, 0, numberOfBytesRead);
                     int end;
-                    while ((end = text.IndexOf('\n')) >= 0)
+                    while ((end = pending.IndexOf('\n')) >= 0)
                     {
-                        String reply = handle(text.Substring(0, end).Trim());
-                        text = text.Substring(end + 1);
+                        String reply = handle(pending.Substring(0, end).Trim());
+                        pending = pending.Substring(end + 1);
                         if (reply != null)
                         {
                             Byte[] sendBytes = Encoding.ASCII.GetBytes(reply + "\n");
                             stream.Write(sendBytes, 0, sendBytes.Length);
                         }
                     }
-                    pending.Clear().Append(text);
                 }
             }
             catch (System.IO.IOException) { }
