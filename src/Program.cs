@@ -221,16 +221,19 @@ namespace NI_cycletime_csharp
                     // up to that much data.
                     Byte[] readBytes = new Byte[client.ReceiveBufferSize];
                     var builder = new StringBuilder();
+                    int numberOfBytesRead;
                     do
                     {
                         // Read blocks until at least one byte arrives and returns at most
                         // readBytes.Length bytes per call.
-                        int numberOfBytesRead = stream.Read(readBytes, 0, readBytes.Length);
+                        numberOfBytesRead = stream.Read(readBytes, 0, readBytes.Length);
                         // Bytes are decoded as ASCII, so any byte above 127 becomes '?'. Commands
                         // are sent as UTF-8, which gives the same bytes for ASCII text.
                         builder.AppendFormat("{0}", Encoding.ASCII.GetString(readBytes, 0, numberOfBytesRead));
                     }
-                    while (stream.DataAvailable);
+                    // A reply may arrive in several reads; it ends with the newline, or when the
+                    // server closes the connection.
+                    while (numberOfBytesRead > 0 && readBytes[numberOfBytesRead - 1] != '\n');
                     buff = builder.ToString();
                 }
                 else
