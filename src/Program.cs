@@ -112,7 +112,7 @@ namespace NI_cycletime_csharp
             // The *OPC? reply is not used, but this query blocks until every setup command above
             // has finished, so setup time never falls into the first timed round. Reading the
             // reply here also keeps it from being taken as the answer to a later query.
-            String opc = sendReceive(netStream, tcpClient, "*OPC?"); ;
+            String opc = sendReceive(netStream, tcpClient, "*OPC?");
 
             /*
              * 
