@@ -82,7 +82,7 @@ namespace NI_cycletime_csharp
             /*
              * Sample sends a user-defined command to set Number of Points to take per sweep  
              */
-            send(netStream, tcpClient, string.Format("SENS:SWE:POIN {0}", (1601).ToString()));
+            send(netStream, tcpClient, string.Format("SENS:SWE:POIN {0}", 1601));
             /*
              * Sample sends a user-defined command to set Measurement Parameter 1 to S21  
              */
@@ -92,7 +92,7 @@ namespace NI_cycletime_csharp
              * Sample sends a user-defined command to select Measurement Parameter 1 to be 
              * active measurement to read
              */
-            send(netStream, tcpClient, string.Format("CALC:PAR1:SEL"));
+            send(netStream, tcpClient, "CALC:PAR1:SEL");
             
             /*
              * Sample sends a user-defined command to set Y-Axis format to Logarithmic Magnitude 
@@ -229,7 +229,7 @@ namespace NI_cycletime_csharp
                         numberOfBytesRead = stream.Read(readBytes, 0, readBytes.Length);
                         // Bytes are decoded as ASCII, so any byte above 127 becomes '?'. Commands
                         // are sent as UTF-8, which gives the same bytes for ASCII text.
-                        builder.AppendFormat("{0}", Encoding.ASCII.GetString(readBytes, 0, numberOfBytesRead));
+                        builder.Append(Encoding.ASCII.GetString(readBytes, 0, numberOfBytesRead));
                     }
                     // A reply may arrive in several reads; it ends with the newline, or when the
                     // server closes the connection.
