@@ -184,10 +184,8 @@ namespace NI_cycletime_csharp
         }
         static String sendReceive(NetworkStream stream, TcpClient client, String command)
         {
-            String buff = "";
             writeStream(stream, client, command);
-            buff = readStream(stream, client);
-            return buff;
+            return readStream(stream, client);
         }
         static void writeStream(NetworkStream stream, TcpClient client, String command)
         {
